@@ -9,5 +9,6 @@ public enum NotificationType
     QueryReceived,
     QueryReplied,
     QueryResolved,
-    TaskOverdue
+    TaskOverdue,
+    DirectMessage
 }

@@ -1,6 +1,6 @@
 /*
- * Two immutable positional records carry report data: totals and rates for one user, and one row
- * for each task assignment.
+ * Report formats and status filters, and two immutable positional records that carry report data:
+ * totals and rates for one user, and one row for each task assignment.
  */
 namespace TaskReminder.Contracts;
 
@@ -35,3 +35,21 @@ public sealed record TaskReportRowDto(
     string CreatedByName,
     string OrganizationName,
     string CompletionNote);
+
+public enum ReportFormat
+{
+    Pdf,
+    Excel
+}
+
+public enum ReportStatusFilter
+{
+    /// <summary>
+    /// All has the value zero, so it is the default filter.
+    /// </summary>
+    All,
+    Open,
+    Completed,
+    Overdue,         // past its expected finish (due date/time) and still not completed
+    CompletedLate    // completed after its expected finish (due date/time)
+}

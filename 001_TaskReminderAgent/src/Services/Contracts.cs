@@ -19,6 +19,6 @@ public enum ToastAction
 }
 
 /// <summary>Where a click on a reminder came from: open a specific task or the whole list.</summary>
-public sealed record ToastActivation(ToastAction Action, Guid? AssignmentId, string? Note = null, string? Path = null);
+public sealed record ToastActivation(ToastAction Action, Guid? AssignmentId, string? Note = null, string? PortalPath = null);
 
 public enum ConnectionStatus { Disconnected, Connecting, Connected }

@@ -1,6 +1,3 @@
-using TaskReminder.Contracts.Roles;
-using TaskReminder.Contracts.Users;
-
 namespace TaskReminder.Contracts.Assignments;
 
 // What an owner can be picked from: the members of one organization

@@ -1,5 +1,3 @@
-using TaskReminder.Contracts.Users;
-
 namespace TaskReminder.Contracts.Audit;
 
 // Targets exist but carry no name — names resolve only inside one
