@@ -32,6 +32,7 @@ public partial class App : System.Windows.Application
     RegisteredWaitHandle? _showWait;
     IHost? _host;
     ILogger? _logger;
+    bool _started;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -122,25 +123,37 @@ public partial class App : System.Windows.Application
         _showWait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) =>
             Dispatcher.InvokeAsync(controller.ShowMainWindow), null, -1, false);
         await controller.StartAsync(e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase));
+        _started = true;
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         _showWait?.Unregister(null);
         _showEvent?.Dispose();
         if (_host is not null)
         {
-            await _host.Services.GetRequiredService<AgentController>().DisposeAsync();
-            // Stopping the host is bounded by the configured shutdown timeout so exit does not
-            // hang on a slow hosted service.
-            await _host.StopAsync(TimeSpan.FromSeconds(_host.Services.GetRequiredService<IOptions<AgentOptions>>().Value.ShutdownTimeoutSeconds));
+            // The dispatcher shuts down once OnExit returns, so the teardown runs to its end in a
+            // nested frame that keeps its UI-thread continuations running meanwhile.
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            var teardown = TeardownAsync(_host);
+            teardown.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            teardown.GetAwaiter().GetResult();
             _host.Dispose();
+
+            static async Task TeardownAsync(IHost host)
+            {
+                await host.Services.GetRequiredService<AgentController>().DisposeAsync();
+                // Stopping the host is bounded by the configured shutdown timeout so exit does not
+                // hang on a slow hosted service.
+                await host.StopAsync(TimeSpan.FromSeconds(host.Services.GetRequiredService<IOptions<AgentOptions>>().Value.ShutdownTimeoutSeconds));
+            }
         }
 
         if (_instanceMutex is not null)
         {
-            // Mutex ownership belongs to a thread, and this works because the WPF synchronization
-            // context resumes the awaits above on the UI thread that created the mutex.
+            // Mutex ownership belongs to a thread, and this works because OnExit runs and waits
+            // for the teardown above on the UI thread that created the mutex.
             _instanceMutex.ReleaseMutex();
             _instanceMutex.Dispose();
         }
@@ -167,14 +180,20 @@ public partial class App : System.Windows.Application
     static partial void LogUnobserved(ILogger logger, Exception exception);
 
     /// <summary>
-    /// Marking the exception handled keeps the dispatcher running. Logging is skipped if the error
-    /// happens before the host has built the logger.
+    /// Marking the exception handled keeps the dispatcher running. An exception before startup has
+    /// finished shuts the agent down instead, so it does not linger holding the mutex. Logging is
+    /// skipped if the error happens before the host has built the logger.
     /// </summary>
     void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
         if (_logger is not null)
         {
             LogUnhandledUi(_logger, e.Exception);
+        }
+
+        if (!_started)
+        {
+            Shutdown(1);
         }
 
         e.Handled = true;
