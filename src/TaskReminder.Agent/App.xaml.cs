@@ -117,11 +117,11 @@ public partial class App : System.Windows.Application
 
         var controller = _host.Services.GetRequiredService<AgentController>();
         _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
-        // A timeout of -1 waits forever and executeOnlyOnce false re-arms the wait, so every Set
-        // on the auto-reset event shows the window once. The callback runs on a pool thread, so it
-        // hops to the dispatcher.
+        // The wait never times out and executeOnlyOnce false re-arms it, so every Set on the
+        // auto-reset event shows the window once. The callback runs on a pool thread, so it hops
+        // to the dispatcher.
         _showWait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) =>
-            Dispatcher.InvokeAsync(controller.ShowMainWindow), null, -1, false);
+            Dispatcher.InvokeAsync(controller.ShowMainWindow), null, Timeout.Infinite, false);
         await controller.StartAsync(e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase));
         _started = true;
     }

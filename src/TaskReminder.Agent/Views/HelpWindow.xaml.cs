@@ -30,7 +30,7 @@ public partial class HelpWindow : Window
         // subject. Preselecting a task titled "Report" gives "Help with: Report", and Loaded then
         // focuses the message box.
         TaskBox.SelectedItem = options.Find(o => o.Id == assignmentId) ?? options[0];
-        Loaded += (_, _) => (SubjectBox.Text.Length == 0 ? (Control)SubjectBox : MessageText).Focus();
+        Loaded += (_, _) => (SubjectBox.Text.Length == 0 ? SubjectBox : MessageText).Focus();
     }
 
     public event Action<QueryDetailDto>? Sent;
